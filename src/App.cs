@@ -9,6 +9,10 @@ public class App : Application
 {
     private Mutex? _instanceMutex;
 
+    // There is no App.xaml, so the entry point is written out; WPF hands the command line to OnStartup.
+    [STAThread]
+    public static void Main() => new App().Run();
+
     protected override void OnStartup(StartupEventArgs e)
     {
         var updatedRelaunch = e.Args.Contains("--updated");

@@ -779,6 +779,20 @@ public partial class MainWindow : Window
         return false;
     }
 
+    private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        // Depth first through the visual tree, as the row's TextBox sits inside its template.
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if ((child as T ?? FindChild<T>(child)) is { } found)
+            {
+                return found;
+            }
+        }
+        return null;
+    }
+
     private static string Truncate(string value, int maxLength)
     {
         // The cut text gets "..." added after trailing spaces are trimmed, so the result can be up
@@ -1595,11 +1609,11 @@ public partial class MainWindow : Window
                     var enabledOptional = new HashSet<string>(
                         _packages.Where(p => p.IsOptional && p.IsEnabled).Select(p => p.PackageKey),
                         StringComparer.OrdinalIgnoreCase);
-                    // The mod sync runs before the server cache sync. Both respect verifyOnly, so
-                    // Verify never writes files.
-                    await _syncService.SyncAsync(gtaDir, manifestUrl, manifest, disabled, verifyOnly: !launch, progress, cancellationToken, enabledOptional);
+                    // The mod sync runs before the server cache sync. Verify passes forceVerify to
+                    // both, so every file is hashed and whatever differs is downloaded again.
+                    await _syncService.SyncAsync(gtaDir, manifestUrl, manifest, disabled, forceVerify: !launch, progress, cancellationToken, enabledOptional);
                     await ServerCacheService.SyncAsync(manifest, manifestUrl, _serverHost, _serverPort,
-                        verifyOnly: !launch, progress, cancellationToken);
+                        forceVerify: !launch, progress, cancellationToken);
                 }
             }
 

@@ -45,7 +45,7 @@ namespace ZenviVo.Services
         // Optional override (base64 of the DER X.509 public key), e.g. for staging manifests.
         public static string? ManifestPublicKeyOverride { get; set; }
 
-        private static async Task<byte[]> ReadLimitedAsync(HttpResponseMessage response, int limit, string what, CancellationToken cancellationToken)
+        internal static async Task<byte[]> ReadLimitedAsync(HttpResponseMessage response, int limit, string what, CancellationToken cancellationToken)
         {
             // The declared length allows an early rejection. The loop still counts bytes, because
             // the header can be absent or wrong.
@@ -303,16 +303,7 @@ namespace ZenviVo.Services
             CancellationToken cancellationToken)
         {
             var baseUri = GetBaseUri(manifestUrl, manifest);
-            // The floor of 1 avoids dividing by zero if every file in the list has size 0.
-            var totalBytes = Math.Max(1L, files.Sum(f => f.File.Size));
-            long downloaded = 0, lastReport = 0;
-
-            void Report(long delta)
-            {
-                var done = Interlocked.Add(ref downloaded, delta);
-                if (ShouldReport(ref lastReport) || done >= totalBytes)
-                    progress?.Report(new SyncProgressReport($"Downloading {done / 1048576.0:F1} / {totalBytes / 1048576.0:F1} MB", Math.Min(100, (double)done / totalBytes * 100)));
-            }
+            var report = DownloadProgress(files.Sum(f => f.File.Size), progress);
 
             var options = new ParallelOptions
             {
@@ -323,12 +314,27 @@ namespace ZenviVo.Services
             async ValueTask DownloadEntryAsync((ManifestFile File, string LocalPath) entry, CancellationToken ct)
             {
                 var (file, localPath) = entry;
-                var attemptBytes = 0L;
-                await DownloadFileAsync(baseUri, file, localPath, delta =>
+                for (var attempt = 1; ; attempt++)
                 {
-                    attemptBytes += delta;
-                    Report(delta);
-                }, ct);
+                    var attemptBytes = 0L;
+                    try
+                    {
+                        await DownloadFileAsync(baseUri, file, localPath, delta =>
+                        {
+                            attemptBytes += delta;
+                            report(delta);
+                        }, ct);
+                        return;
+                    }
+                    catch (Exception ex) when (attempt < MaxDownloadAttempts && !ct.IsCancellationRequested
+                                               && ex is HttpRequestException or IOException or TimeoutException or InvalidDataException)
+                    {
+                        // The failed attempt's bytes are taken back off the bar. A partial file that
+                        // failed verification was deleted, so the next attempt starts from zero.
+                        report(-attemptBytes);
+                        Log.Warn($"Download attempt {attempt} of {file.Path} failed: {ex.Message}");
+                    }
+                }
             }
 
             // Largest files start first, so one big file does not begin at the end and stretch the
@@ -336,7 +342,21 @@ namespace ZenviVo.Services
             await Parallel.ForEachAsync(files.OrderByDescending(f => f.File.Size), options, DownloadEntryAsync);
         }
 
-        private static Task DownloadFileAsync(
+        // Reports "Downloading x / y MB" as bytes arrive, throttled like the other progress reports.
+        internal static Action<long> DownloadProgress(long totalBytes, IProgress<SyncProgressReport>? progress)
+        {
+            // The floor of 1 avoids dividing by zero if every file in the list has size 0.
+            totalBytes = Math.Max(1L, totalBytes);
+            long downloaded = 0, lastReport = 0;
+            return delta =>
+            {
+                var done = Interlocked.Add(ref downloaded, delta);
+                if (ShouldReport(ref lastReport) || done >= totalBytes)
+                    progress?.Report(new SyncProgressReport($"Downloading {done / 1048576.0:F1} / {totalBytes / 1048576.0:F1} MB", Math.Min(100, (double)done / totalBytes * 100)));
+            };
+        }
+
+        internal static Task DownloadFileAsync(
             Uri baseUri,
             ManifestFile file,
             string localPath,
@@ -493,7 +513,7 @@ namespace ZenviVo.Services
             }
         }
 
-        private static Uri GetBaseUri(string manifestUrl, LauncherManifest manifest)
+        internal static Uri GetBaseUri(string manifestUrl, LauncherManifest manifest)
         {
             // Forcing one trailing slash keeps the last folder when relative paths are resolved.
             // Without it, "…/files" plus "a.dll" would resolve to "…/a.dll".
@@ -575,7 +595,7 @@ namespace ZenviVo.Services
                 && Interlocked.CompareExchange(ref lastReport, now, previous) == previous;
         }
 
-        private static async Task<string> ComputeSha256Async(string filePath, CancellationToken cancellationToken)
+        internal static async Task<string> ComputeSha256Async(string filePath, CancellationToken cancellationToken)
         {
             // FileShare.Read lets other readers open the file while it is hashed, but blocks
             // writers.
