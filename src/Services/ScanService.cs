@@ -34,7 +34,7 @@ public static class ScanService
             return null;
         }
         var provided = new HashSet<string>(
-            (manifest?.Files ?? []).Concat(manifest?.OptionalFiles ?? []).Select(f => RelativeKey(f.Path)),
+            (manifest?.Files ?? []).Concat(manifest?.OptionalFiles ?? []).Select(f => SyncService.NormalizeRelative(f.Path)),
             StringComparer.OrdinalIgnoreCase);
 
         var report = new ScanReport();
@@ -43,7 +43,7 @@ public static class ScanService
         foreach (var entry in root.EnumerateFileSystemInfos("*", options))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var relative = RelativeKey(Path.GetRelativePath(root.FullName, entry.FullName));
+            var relative = SyncService.NormalizeRelative(Path.GetRelativePath(root.FullName, entry.FullName));
             if (entry is DirectoryInfo)
             {
                 if (tree.Length + relative.Length + 1 > MaxTreeLength)
@@ -89,6 +89,4 @@ public static class ScanService
         Size = new FileInfo(path).Length,
         Hash = await SyncService.ComputeSha256Async(path, cancellationToken)
     };
-
-    private static string RelativeKey(string path) => path.Replace('\\', '/').TrimStart('/');
 }

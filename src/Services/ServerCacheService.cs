@@ -35,7 +35,7 @@ public static class ServerCacheService
         {
             cancellationToken.ThrowIfCancellationRequested();
             var entry = entries[i];
-            var fileName = entry.Path.Replace('\\', '/').Split('/')[^1];
+            var fileName = SyncService.NormalizeRelative(entry.Path).Split('/')[^1];
             // The name becomes a path in the cache folder, so only a model name and a proper hash pass.
             if (!Regexes.ModelFileNameRegex().IsMatch(fileName) || !Regexes.HexDigest64Regex().IsMatch(entry.Hash))
             {

@@ -565,7 +565,7 @@ namespace ZenviVo.Services
         /// Backslashes become '/' and leading slashes are removed, so "\mods\a.dll" and
         /// "/mods/a.dll" share one key.
         /// </summary>
-        private static string NormalizeRelative(string relPath) => relPath.Replace('\\', '/').TrimStart('/');
+        internal static string NormalizeRelative(string relPath) => relPath.Replace('\\', '/').TrimStart('/');
 
         private static string ResolveSafePath(string root, string relPath)
         {
