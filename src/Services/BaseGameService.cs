@@ -23,9 +23,11 @@ public class BaseGameService
     public static string? ValidateTarget(string folder)
     {
         var target = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder));
-        foreach (var programFiles in new[] { Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86 })
+        // An x86 process is told Program Files (x86) for both folders; the 64-bit one is in ProgramW6432.
+        foreach (var programFiles in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                     Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetEnvironmentVariable("ProgramW6432") ?? "" })
         {
-            var root = Path.TrimEndingDirectorySeparator(Environment.GetFolderPath(programFiles));
+            var root = Path.TrimEndingDirectorySeparator(programFiles);
             if (root.Length > 0
                 && (target.Equals(root, StringComparison.OrdinalIgnoreCase)
                     || target.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using ZenviVo.Models;
 
 namespace ZenviVo.Services;
@@ -24,7 +26,17 @@ public static class ServerCacheService
             return;
         }
 
-        var address = await ServerQueryService.ResolveIPv4Async(host, cancellationToken);
+        IPAddress address;
+        try
+        {
+            address = await ServerQueryService.ResolveIPv4Async(host, cancellationToken);
+        }
+        catch (Exception ex) when (ex is SocketException or ArgumentException)
+        {
+            // As the status query does: an unresolvable host leaves the cache as it is.
+            Log.Warn($"Server cache skipped, {host} does not resolve: {ex.Message}");
+            return;
+        }
         var cacheFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
             "GTA San Andreas User Files", "SAMP", "cache", $"{address}.{port}");
         var baseUri = SyncService.GetBaseUri(manifestUrl, manifest);

@@ -133,4 +133,16 @@ public class SyncTests(StandIns standIns)
         await ServerCacheService.SyncAsync(manifest, url, "localhost", 7777, forceVerify: true);
         Assert.Equal("model", File.ReadAllText(model));
     }
+
+    [Fact]
+    public async Task The_server_cache_is_left_as_it_is_when_the_servers_host_does_not_resolve()
+    {
+        var manifest = new LauncherManifest { ServerCache = [standIns.Publish("unresolved", "models/0x0BADF00D.dff", "model")] };
+        var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GTA San Andreas User Files", "SAMP", "cache");
+        Directory.CreateDirectory(cache);
+        var before = Directory.GetFileSystemEntries(cache);
+
+        await ServerCacheService.SyncAsync(manifest, standIns.Url("unresolved/manifest.json"), "nothing.invalid", 7777, forceVerify: false);
+        Assert.Equal(before, Directory.GetFileSystemEntries(cache));
+    }
 }
