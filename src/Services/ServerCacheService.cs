@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using ZenviVo.Models;
 
 namespace ZenviVo.Services;
@@ -26,15 +24,10 @@ public static class ServerCacheService
             return;
         }
 
-        IPAddress address;
-        try
-        {
-            address = await ServerQueryService.ResolveIPv4Async(host, cancellationToken);
-        }
-        catch (Exception ex) when (ex is SocketException or ArgumentException)
+        if (await ServerQueryService.ResolveIPv4Async(host, cancellationToken) is not { } address)
         {
             // As the status query does: an unresolvable host leaves the cache as it is.
-            Log.Warn($"Server cache skipped, {host} does not resolve: {ex.Message}");
+            Log.Warn($"Server cache skipped, {host} does not resolve");
             return;
         }
         var cacheFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),

@@ -22,12 +22,7 @@ public static class ServerQueryService
     /// </summary>
     public static async Task<ServerStatus> QueryAsync(string host, int port, CancellationToken cancellationToken = default)
     {
-        IPAddress address;
-        try
-        {
-            address = await ResolveIPv4Async(host, cancellationToken);
-        }
-        catch (Exception ex) when (ex is SocketException or ArgumentException)
+        if (await ResolveIPv4Async(host, cancellationToken) is not { } address)
         {
             return new ServerStatus();
         }
@@ -104,16 +99,23 @@ public static class ServerQueryService
         };
     }
 
-    /// <summary>The host's IPv4 address: the host itself when it is one, else the first the DNS gives.</summary>
-    internal static async Task<IPAddress> ResolveIPv4Async(string host, CancellationToken cancellationToken)
+    /// <summary>
+    /// The host's IPv4 address: the host itself when it is one, else the first the DNS gives; null
+    /// when it does not resolve.
+    /// </summary>
+    internal static async Task<IPAddress?> ResolveIPv4Async(string host, CancellationToken cancellationToken)
     {
         if (IPAddress.TryParse(host, out var address) && address.AddressFamily == AddressFamily.InterNetwork)
         {
             return address;
         }
-        var addresses = await Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, cancellationToken);
-        return addresses.Length > 0
-            ? addresses[0]
-            : throw new SocketException((int)SocketError.HostNotFound);
+        try
+        {
+            return (await Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, cancellationToken)).FirstOrDefault();
+        }
+        catch (Exception ex) when (ex is SocketException or ArgumentException)
+        {
+            return null;
+        }
     }
 }
