@@ -1552,8 +1552,8 @@ public partial class MainWindow : Window
         {
             var manifestUrl = GetManifestUrl();
             Log.Info($"{(launch ? "Connect" : "Verify")} started: gta={gtaDir} client={_settings.ClientMode} manifest={manifestUrl}");
-            // Only https or loopback manifest URLs are fetched. Anything else skips the sync and
-            // launches with the files as they are.
+            // Only https or loopback manifest URLs are fetched. Anything else skips the sync: Play
+            // launches with the files as they are, and Verify fails because nothing was checked.
             if (Uri.TryCreate(manifestUrl, UriKind.Absolute, out var manifestUri)
                 && (manifestUri.Scheme == Uri.UriSchemeHttps || manifestUri.IsLoopback))
             {
@@ -1615,6 +1615,10 @@ public partial class MainWindow : Window
                     await ServerCacheService.SyncAsync(manifest, manifestUrl, _serverHost, _serverPort,
                         forceVerify: !launch, progress, cancellationToken);
                 }
+            }
+            else if (!launch)
+            {
+                throw new InvalidOperationException($"The manifest URL must use https or point to this computer, so no files were verified:\n{manifestUrl}");
             }
 
             SyncProgressBar.Value = 100;
