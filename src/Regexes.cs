@@ -5,7 +5,7 @@ namespace ZenviVo;
 public static partial class Regexes
 {
     [GeneratedRegex("^[A-Za-z0-9_\\[\\]\\.\\$\\(\\)@=]{3,24}$")]
-    public static partial Regex SymbolNameRegex();
+    public static partial Regex PlayerNameRegex();
 
     [GeneratedRegex("^[A-Za-z0-9](?:[A-Za-z0-9.\\-]{0,251}[A-Za-z0-9])?$")]
     public static partial Regex HostnameRegex();
