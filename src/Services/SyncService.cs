@@ -723,12 +723,12 @@ namespace ZenviVo.Services
                     }
 
                     // Collapse now-empty directories left behind beneath the GTA directory.
-                    var directory2 = isFolder ? localPath : Path.GetDirectoryName(localPath);
-                    while (!string.IsNullOrEmpty(directory2) && directory2.Length > normalizedRoot.Length
-                        && Directory.Exists(directory2) && !Directory.EnumerateFileSystemEntries(directory2).Any())
+                    var candidate = isFolder ? localPath : Path.GetDirectoryName(localPath);
+                    while (!string.IsNullOrEmpty(candidate) && candidate.Length > normalizedRoot.Length
+                        && Directory.Exists(candidate) && !Directory.EnumerateFileSystemEntries(candidate).Any())
                     {
-                        Directory.Delete(directory2);
-                        directory2 = Path.GetDirectoryName(directory2);
+                        Directory.Delete(candidate);
+                        candidate = Path.GetDirectoryName(candidate);
                     }
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException)
