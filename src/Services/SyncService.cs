@@ -16,9 +16,6 @@ namespace ZenviVo.Services
         private const int MaxParallelDownloads = 4;
         private const int ProgressIntervalMs = 50;
 
-        // Partial downloads live in a hidden `<file>.download` sibling until they have
-        // verified byte-exact against the manifest, so an interrupted update can
-        // pick up where the last one left off.
         private static readonly TimeSpan ManifestTimeout = TimeSpan.FromSeconds(20);
         // Maximum time to wait for any single read or the response headers while
         // downloading a manifest file. The deadline is reset on each chunk so
@@ -779,7 +776,6 @@ namespace ZenviVo.Services
                 var statePath = Path.Combine(gtaDirectory, StateFileName);
                 // Write-then-rename so an interrupted save cannot corrupt the state file.
                 var tempStatePath = statePath + ".tmp";
-                // The temp file and rename make the state file switch from old to new in one step.
                 File.WriteAllText(tempStatePath, JsonSerializer.Serialize(state, LauncherJsonContext.Default.SyncState));
                 File.Move(tempStatePath, statePath, overwrite: true);
             }
