@@ -1,18 +1,15 @@
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
@@ -104,7 +101,7 @@ public partial class MainWindow : Window
             {
                 RecentNamesPopup.IsOpen = false;
             }
-        }), System.Windows.Threading.DispatcherPriority.Input);
+        }), DispatcherPriority.Input);
 
         // The last manifest's package list is preferred over the built-in defaults.
         ApplyPackages(_settings.KnownPackages.Count > 0
@@ -231,8 +228,7 @@ public partial class MainWindow : Window
             // Order of the combined list: the manifest's unlocked standard packages first, then
             // the optional ones, then the locked entries (only those actually marked Locked). The
             // Mods tab shows them in this order.
-            var lockedPackages = manifest.LockedPackages ?? new List<ModPackage>();
-            var locked = lockedPackages.Where(p => p.Locked);
+            var locked = (manifest.LockedPackages ?? new List<ModPackage>()).Where(p => p.Locked);
             var combined = manifest.Packages.Where(p => !p.Locked)
                 .Concat(manifest.OptionalPackages ?? new List<ModPackage>())
                 .Concat(locked)
@@ -636,7 +632,7 @@ public partial class MainWindow : Window
                 box.Focus();
                 box.SelectAll();
             }
-        }), System.Windows.Threading.DispatcherPriority.Input);
+        }), DispatcherPriority.Input);
     }
 
     private void OnRecentNameRemoveClicked(object sender, RoutedEventArgs e)
@@ -772,7 +768,7 @@ public partial class MainWindow : Window
             // Popup content lives in its own visual tree. Visual parents are followed where they
             // exist and logical parents otherwise, which lets the walk cross from the popup
             // content up to the Popup and the window.
-            node = node is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+            node = node is Visual or System.Windows.Media.Media3D.Visual3D
                 ? VisualTreeHelper.GetParent(node)
                 : LogicalTreeHelper.GetParent(node);
         }
@@ -1836,13 +1832,8 @@ public partial class MainWindow : Window
             }
 
             StatusTextBlock.Text = "Running installer...";
-            var startInfo = new ProcessStartInfo
-            {
-                FileName = installerPath,
-                UseShellExecute = true
-            };
             // The installer is only started and not awaited. The UI goes idle while it runs.
-            Process.Start(startInfo)?.Dispose();
+            Process.Start(new ProcessStartInfo { FileName = installerPath, UseShellExecute = true })?.Dispose();
         }
         catch (OperationCanceledException)
         {
